@@ -86,7 +86,7 @@ static void *PlugIn(void *unused)
 {
     for (int k = 0; k < INTERFACES; k++)
     {
-        keyboard[k].oldId = keyboard[k].present ? keyboard[k].id : 0;
+        keyboard[k].oldId = keyboard[k].present ? keyboard[k].id : nextId;
         keyboard[k].id = nextId++;
         keyboard[k].present = 1;
     }
@@ -137,7 +137,7 @@ static int Find(unsigned int ID, int oldIds)
 {
     for (int k = 0; k < INTERFACES; k++)
     {
-        if (keyboard[k].present && ID != 0 && (keyboard[k].id == ID || (oldIds && keyboard[k].oldId == ID)))
+        if (keyboard[k].present && (keyboard[k].id == ID || (oldIds && keyboard[k].oldId == ID)))
         {
             return k;
         }
