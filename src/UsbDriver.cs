@@ -157,12 +157,17 @@ namespace Reset
         private uint GetDeviceID(uint Usage, uint UsagePage)
         {
             uint uiDevID = 0;
-            foreach (var item in m_devList)
+            // This also runs on the callback thread while the window thread edits the list, so
+            // this read and each edit hold the list's lock.
+            lock (m_devList)
             {
-                if (item.Usage == Usage && item.UsagePage == UsagePage)
+                foreach (var item in m_devList)
                 {
-                    uiDevID = item.ID;
-                    break;
+                    if (item.Usage == Usage && item.UsagePage == UsagePage)
+                    {
+                        uiDevID = item.ID;
+                        break;
+                    }
                 }
             }
             return uiDevID;
@@ -356,7 +361,10 @@ namespace Reset
                                     if (cap1.FeatureReportByteLength == cap2.FeatureReportByteLength && cap1.OutputReportByteLength == cap2.OutputReportByteLength && cap1.InputReportByteLength == cap2.InputReportByteLength)
                                     {
                                         item.ID = state.ID;
-                                        m_devList[i] = item;
+                                        lock (m_devList)
+                                        {
+                                            m_devList[i] = item;
+                                        }
                                         return;
                                     }
                                 }
@@ -364,12 +372,18 @@ namespace Reset
                                 {
                                     // An entry whose caps can no longer be read is dropped, and i
                                     // is stepped back so the next entry is not skipped.
-                                    m_devList.RemoveAt(i);
+                                    lock (m_devList)
+                                    {
+                                        m_devList.RemoveAt(i);
+                                    }
                                     i--;
                                 }
                             }
                         }
-                        m_devList.Add(state);
+                        lock (m_devList)
+                        {
+                            m_devList.Add(state);
+                        }
                         // The keyboard exposes five HID interfaces (DeviceNumber = 5 and five
                         // usage pairs above), so the driver counts as open only once a multiple of
                         // five interfaces has arrived, and only then is OnDeviceChange raised.
@@ -389,7 +403,10 @@ namespace Reset
                             HidDevice.DEVICE_STATE item = m_devList[i];
                             if (item.ID == state.ID)
                             {
-                                m_devList.RemoveAt(i);
+                                lock (m_devList)
+                                {
+                                    m_devList.RemoveAt(i);
+                                }
                             }
                         }
                         //先转换处理，不然20x打印为负值
