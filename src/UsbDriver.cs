@@ -76,8 +76,7 @@ namespace Reset
         {
             // Little-endian 32-bit value, for example bytes 01 02 03 04 give 0x04030201. Needs
             // four bytes from iStart, and a top byte of 0x80 or more gives a negative result.
-            int value = (data[iStart]) + (data[iStart + 1] << 8) + (data[iStart + 2] << 16) + (data[iStart + 3] << 24);
-            return value;
+            return data[iStart] + (data[iStart + 1] << 8) + (data[iStart + 2] << 16) + (data[iStart + 3] << 24);
         }
 
         internal void ProcessCallBack(int ID, IntPtr pBuffer, int Length)
@@ -288,8 +287,7 @@ namespace Reset
 
         public ushort GetVersion()
         {
-            ushort version = 0;
-            version = HidDevice.HidDevice_GetDevVersion(0);
+            ushort version = HidDevice.HidDevice_GetDevVersion(0);
             // Pauses CMD_DELAY * 4 = 100 ms after the version read.
             Thread.Sleep(CMD_DELAY * 4);
             return version;
