@@ -341,15 +341,14 @@ namespace Reset
                         // deal with restart the keyboard
                         for (int i = 0; i < m_devList.Count; i++)
                         {
-                            HidDevice.DEVICE_STATE p = m_devList[i];
+                            HidDevice.DEVICE_STATE item = m_devList[i];
                             // When the keyboard restarts, an interface with the same usage pair
                             // returns with a new ID. If its report lengths match, only the ID is
                             // replaced and the method returns, so the count does not grow and no
                             // event is raised.
-                            if (p.Usage == state.Usage && p.UsagePage == state.UsagePage)
+                            if (item.Usage == state.Usage && item.UsagePage == state.UsagePage)
                             {
                                 //更新
-                                HidDevice.DEVICE_STATE item = m_devList[i];
                                 IntPtr cp1 = HidDevice.HidDevice_GETCAPS(item.ID, 0);
                                 if (cp1 != IntPtr.Zero)
                                 {
